@@ -1,0 +1,15 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace BelneLia.MultiCase.BusinessLogic
+{
+    /// <summary>
+    /// Always reports status 500.
+    /// </summary>
+    [ExcludeFromCodeCoverage]
+    public class DuplicateVarException : BusinessLogicException
+    {
+        public DuplicateVarException(string message) : base(message, 500)
+        {
+        }
+    }
+}
