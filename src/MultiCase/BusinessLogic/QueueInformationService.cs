@@ -1,5 +1,4 @@
 using BelneLia.SimulationService.Entities;
-using BelneLia.SimulationService.Entities.Interfaces;
 using BelneLia.SimulationService.Repository;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Linq.Expressions;
 using BelneLia.MultiCase.BusinessLogic.Interfaces;
-using BelneLia.SimulationService.Entities.Interfaces;
 using Newtonsoft.Json;
 
 namespace BelneLia.MultiCase.BusinessLogic

@@ -1,8 +1,6 @@
 using BelneLia.SimulationService.DiagnosticTools;
 using BelneLia.SimulationService.DTOs;
 using BelneLia.SimulationService.Entities;
-using BelneLia.SimulationService.NonFrameworkCode;
-using BelneLia.SimulationService.UvmsHelpers;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

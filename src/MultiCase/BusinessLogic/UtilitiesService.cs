@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using System;
 using BelneLia.SimulationService.Entities;
 using System.Data.SqlClient;
-using BelneLia.SimulationService.NonFrameworkCode.MultiCaseServiceLoggers;
 
 namespace BelneLia.MultiCase.BusinessLogic
 {

@@ -1,0 +1,10 @@
+using System.Threading;
+
+namespace BelneLia.SimulationService.Simulators
+{
+    public class ExecutionOptions
+    {
+        public int MaxNumberOfSimulators { get; set; } = 1;
+        public CancellationToken CancellationToken { get; set; }
+    }
+}
