@@ -128,7 +128,7 @@ namespace BusinessLayer
             IQueryable<TimeLog> result = RepoWrapper.Repository<TimeLog>()
                       .GetMany(l => (l.ScenarioExecutionRequestId == ScenarioExecutionRequestId && l.RunId != null));
             // Logs without a RunId are excluded. Groups are ordered by RunId.
-            return result.GroupBy(l => l.RunId).OrderBy(g => g.Key);
+            return result.AsEnumerable().GroupBy(l => l.RunId).OrderBy(g => g.Key).AsQueryable();
         }
         public RunResults GetRunResults(Guid key, IMapper mapper, IExecutionSequence chainExecution)
         {

@@ -181,8 +181,10 @@ namespace BelneLia.MultiCase.BusinessLogic
         { 
           var groupedTimeLogs = unitOfWork.Repository<TimeLog>().GetMany(
             l => l.ScenarioExecutionRequestId == key && l.RunId != null)
+            .AsEnumerable()
             .GroupBy(l => l.RunId)
-            .OrderBy(g => g.Key);
+            .OrderBy(g => g.Key)
+            .AsQueryable();
 
           var simulatorManager = ((ConcurrentExecutionService)_chainExecution).ActiveSimulatorManagers.FirstOrDefault(
               acs => acs.ScenarioExecutionRequestId == key);

@@ -146,7 +146,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                                         .ToList<Guid>();
             var varDefinitions = RepoWrapper.Repository<VariableDefinition>()
                 .GetMany(vd => simulationObjectsIds.Contains(vd.SimulationObjectId) && 
-                                        names.Any(n => n == vd.Name)).Where(vd => IsVaribleBelongsToObject(hierarchyNames, vd.Name, vd.SimulationObjectId) == true)
+                                        names.Any(n => n == vd.Name)).AsEnumerable().Where(vd => IsVaribleBelongsToObject(hierarchyNames, vd.Name, vd.SimulationObjectId) == true)
                                         .Select(vd => vd.VariableDefinitionId);
 
             return varDefinitions;
@@ -234,9 +234,8 @@ namespace BelneLia.MultiCase.BusinessLogic
         }
         
         /// <summary>
-        /// True when the object named by HierarphyNames[index] has id ParentId and each earlier
-        /// name matches the next object examined. The recursion passes the same id again rather
-        /// than the object's parent id.
+        /// True when the object with id ParentId is named HierarphyNames[index] and each earlier
+        /// name matches the next parent up the chain.
         /// </summary>
         private bool IsChildOf(string[] HierarphyNames, int index, Guid ParentId)
         {
@@ -259,7 +258,7 @@ namespace BelneLia.MultiCase.BusinessLogic
 
             //the name has to match and the remaining hierarchy is checked recursively
 
-            return SimObject.Name == (HierarphyNames[index]) && IsChildOf(HierarphyNames, index - 1, SimObject.SimulationObjectId);
+            return SimObject.Name == (HierarphyNames[index]) && SimObject.ParentId != null && IsChildOf(HierarphyNames, index - 1, SimObject.ParentId.Value);
         }
     }
 }
