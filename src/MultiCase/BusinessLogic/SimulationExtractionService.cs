@@ -464,13 +464,13 @@ namespace BelneLia.MultiCase.BusinessLogic
         }
         public (string filePathZip, string fullTempFileName, string pathToExtract, string existingCaseFilePath) GetPathsForImport(IFormFile tempFile)
         {
-            // Only the client-supplied file name is checked here, before anything is saved.
-            ValidateZipFile(tempFile.FileName);
             var fullTempFileName = SaveFile(tempFile);
             if (!System.IO.File.Exists(fullTempFileName))
             {
                 throw new BusinessLogicException("File does not exist.", (int)HttpStatusCode.InternalServerError);
             }
+            // The saved upload is checked to be a zip before anything is extracted from it.
+            ValidateZipFile(fullTempFileName);
             var pathToExtract = OpenAndExtractZip(fullTempFileName);
             var existingCaseFilePath = "";
             // A "BaseCases" folder supplies the case file path. A "CaseContents" folder becomes
@@ -504,6 +504,9 @@ namespace BelneLia.MultiCase.BusinessLogic
 
                 //get simulation case 
                 var simulationCase = simCaseRepo.GetByKey(simulationCaseExport.SimulationCaseId);
+                // An unknown case gives no case, which ExportSimulationCase reports.
+                if (simulationCase == null)
+                    return (null, null);
                 //get simulation objects with connections and variable definitions
                 var simulationObjects = simObjRepo.GetMany(o => o.SimulationCaseId == simulationCaseExport.SimulationCaseId,
                     null, source => source.Include(ol => ol.VariableDefinitions)
