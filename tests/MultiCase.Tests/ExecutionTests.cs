@@ -15,7 +15,7 @@ namespace BelneLia.MultiCase.Tests
     {
         private const string FeedTemperature = "plant.Main.Streams.Feed.Temperature";
 
-        public static void WaitUntil(Func<bool> condition, int seconds = 60)
+        private static void WaitUntil(Func<bool> condition, int seconds = 60)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition())
@@ -159,7 +159,7 @@ namespace BelneLia.MultiCase.Tests
         }
 
         [Fact]
-        public void StopCancelsQueuedAndRunningRequests()
+        public async Task StopCancelsQueuedAndRunningRequests()
         {
             using var db = new TestDatabase();
             var simCase = db.ExtractCase(CaseTests.Plant);
@@ -186,7 +186,7 @@ namespace BelneLia.MultiCase.Tests
             var run = Task.Run(() => manager.Run());
             WaitUntil(() => db.Requests().GetExecutionRequestStatus(running.ScenarioExecutionRequestId).Any(r => r.Status == RunStatus.Completed));
             manager.Stop();
-            Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
+            await run.WaitAsync(TimeSpan.FromSeconds(60));
 
             var statuses = db.Requests().GetExecutionRequestStatus(running.ScenarioExecutionRequestId).Select(r => r.Status).ToList();
             Assert.True(manager.HasBeenStopped);
