@@ -191,7 +191,8 @@ namespace BelneLia.MultiCase.Tests
             var statuses = db.Requests().GetExecutionRequestStatus(running.ScenarioExecutionRequestId).Select(r => r.Status).ToList();
             Assert.True(manager.HasBeenStopped);
             Assert.DoesNotContain(RunStatus.Running, statuses);
-            Assert.InRange(statuses.Count(s => s == RunStatus.Completed), 1, 199);
+            Assert.Contains(RunStatus.Completed, statuses);
+            Assert.Contains(RunStatus.NotStarted, statuses);
             Assert.Contains(db.Clients.Of("NotifyStop"), a => (Guid)a[0] == running.ScenarioExecutionRequestId);
         }
 

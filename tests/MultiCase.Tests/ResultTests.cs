@@ -97,9 +97,7 @@ namespace BelneLia.MultiCase.Tests
             }
             finally
             {
-                Npgsql.NpgsqlConnection.ClearAllPools();
-                using var archive = new RepositoryContext(archiveConnection);
-                archive.Database.EnsureDeleted();
+                TestDatabase.Drop(db.Catalog + archiveId.ToString("N"));
             }
         }
     }

@@ -109,11 +109,18 @@ namespace BelneLia.MultiCase.Tests
             return new FormFile(stream, 0, stream.Length, "file", Path.GetFileName(path));
         }
 
-        public void Dispose()
+        public void Dispose() => Drop(Catalog);
+
+        /// <summary>
+        /// Drops a test database, closing what background work still has open on it.
+        /// </summary>
+        public static void Drop(string catalog)
         {
             Npgsql.NpgsqlConnection.ClearAllPools();
-            using (var context = NewContext())
-                context.Database.EnsureDeleted();
+            using var connection = new Npgsql.NpgsqlConnection(RepositoryContext.ToNpgsqlConnectionString(Server + "Initial Catalog=postgres"));
+            connection.Open();
+            using var command = new Npgsql.NpgsqlCommand($"DROP DATABASE IF EXISTS \"{catalog}\" WITH (FORCE)", connection);
+            command.ExecuteNonQuery();
         }
     }
 
