@@ -96,8 +96,38 @@ namespace Simulators
                 CaseType = _caseType,
                 SimCaseLicenses = Case.License
             };
-            var flowsheet = new SimulationObject { SimulationObjectId = Guid.NewGuid(), Name = Case.Flowsheet, Type = "Flowsheet" };
-            AddObjects(simulationCase, flowsheet, null, Case.Objects, Path.GetFileNameWithoutExtension(FilePath) + "." + Case.Flowsheet);
+            var flowsheet = new SimulationObject { SimulationObjectId = Guid.NewGuid(), Name = Case.Flowsheet, Type = "Flowsheet", SimulationCaseId = simulationCase.SimulationCaseId };
+            simulationCase.SimulationObjects.Add(flowsheet);
+            var created = new Dictionary<CaseFileObject, SimulationObject>();
+            foreach (var (caseObject, parent, path, _) in Objects(Case))
+            {
+                var parentObject = parent == null ? flowsheet : created[parent];
+                var simulationObject = new SimulationObject
+                {
+                    SimulationObjectId = Guid.NewGuid(),
+                    Name = caseObject.Name,
+                    Type = caseObject.Type,
+                    SimulationCaseId = simulationCase.SimulationCaseId,
+                    Parent = parentObject,
+                    ParentId = parentObject.SimulationObjectId
+                };
+                foreach (var variable in caseObject.Variables)
+                {
+                    simulationObject.VariableDefinitions.Add(new VariableDefinition
+                    {
+                        VariableDefinitionId = Guid.NewGuid(),
+                        Name = variable.Name,
+                        Identifier = $"{path}.{variable.Name}",
+                        IsDependent = variable.IsDependent,
+                        PhysicalType = variable.PhysicalType,
+                        Units = variable.Units,
+                        SimulationObjectId = simulationObject.SimulationObjectId,
+                        SimulationObject = simulationObject
+                    });
+                }
+                created[caseObject] = simulationObject;
+                simulationCase.SimulationObjects.Add(simulationObject);
+            }
             return Result.Ok(simulationCase);
         }
 
@@ -158,48 +188,28 @@ namespace Simulators
 
         private IEnumerable<(string Identifier, string FullName, CaseFileVariable Variable)> Variables(CaseFile caseFile)
         {
-            return Variables(caseFile.Objects, Path.GetFileNameWithoutExtension(FilePath) + "." + caseFile.Flowsheet, caseFile.Flowsheet);
+            return Objects(caseFile).SelectMany(o => o.Object.Variables.Select(v => ($"{o.Path}.{v.Name}", $"{o.FullName}.{v.Name}", v)));
         }
 
-        private static IEnumerable<(string, string, CaseFileVariable)> Variables(IEnumerable<CaseFileObject> objects, string path, string fullName)
+        /// <summary>
+        /// The case's objects below the flowsheet, parents before children, each with its path (a
+        /// category segment before each object's name) and its full name.
+        /// </summary>
+        private IEnumerable<(CaseFileObject Object, CaseFileObject Parent, string Path, string FullName)> Objects(CaseFile caseFile)
+        {
+            return Objects(caseFile.Objects, null, Path.GetFileNameWithoutExtension(FilePath) + "." + caseFile.Flowsheet, caseFile.Flowsheet);
+        }
+
+        private static IEnumerable<(CaseFileObject, CaseFileObject, string, string)> Objects(IEnumerable<CaseFileObject> objects,
+            CaseFileObject parent, string path, string fullName)
         {
             foreach (var caseObject in objects)
             {
                 var objectPath = $"{path}.{caseObject.Category}.{caseObject.Name}";
                 var objectFullName = $"{fullName}.{caseObject.Name}";
-                foreach (var variable in caseObject.Variables)
-                    yield return ($"{objectPath}.{variable.Name}", $"{objectFullName}.{variable.Name}", variable);
-                foreach (var child in Variables(caseObject.Children, objectPath, objectFullName))
+                yield return (caseObject, parent, objectPath, objectFullName);
+                foreach (var child in Objects(caseObject.Children, caseObject, objectPath, objectFullName))
                     yield return child;
-            }
-        }
-
-        private static void AddObjects(SimulationCase simulationCase, SimulationObject simulationObject, SimulationObject parent,
-            IEnumerable<CaseFileObject> children, string path)
-        {
-            simulationObject.SimulationCaseId = simulationCase.SimulationCaseId;
-            simulationObject.Parent = parent;
-            simulationObject.ParentId = parent?.SimulationObjectId;
-            simulationCase.SimulationObjects.Add(simulationObject);
-            foreach (var child in children)
-            {
-                var childPath = $"{path}.{child.Category}.{child.Name}";
-                var childObject = new SimulationObject { SimulationObjectId = Guid.NewGuid(), Name = child.Name, Type = child.Type };
-                foreach (var variable in child.Variables)
-                {
-                    childObject.VariableDefinitions.Add(new VariableDefinition
-                    {
-                        VariableDefinitionId = Guid.NewGuid(),
-                        Name = variable.Name,
-                        Identifier = $"{childPath}.{variable.Name}",
-                        IsDependent = variable.IsDependent,
-                        PhysicalType = variable.PhysicalType,
-                        Units = variable.Units,
-                        SimulationObjectId = childObject.SimulationObjectId,
-                        SimulationObject = childObject
-                    });
-                }
-                AddObjects(simulationCase, childObject, simulationObject, child.Children, childPath);
             }
         }
     }
