@@ -127,8 +127,8 @@ namespace BusinessLayer
         {
             IQueryable<TimeLog> result = RepoWrapper.Repository<TimeLog>()
                       .GetMany(l => (l.ScenarioExecutionRequestId == ScenarioExecutionRequestId && l.RunId != null));
-            // Logs without a RunId are excluded. Groups are ordered by RunId.
-            return result.AsEnumerable().GroupBy(l => l.RunId).OrderBy(g => g.Key).AsQueryable();
+            // Logs without a RunId are excluded. Groups are ordered by RunId, each group's logs in saved order.
+            return result.OrderBy(l => l.TimeLogId).AsEnumerable().GroupBy(l => l.RunId).OrderBy(g => g.Key).AsQueryable();
         }
         public RunResults GetRunResults(Guid key, IMapper mapper, IExecutionSequence chainExecution)
         {

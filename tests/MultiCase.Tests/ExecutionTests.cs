@@ -14,6 +14,7 @@ namespace BelneLia.MultiCase.Tests
     public class ExecutionTests
     {
         private const string FeedTemperature = "plant.Main.Streams.Feed.Temperature";
+        private const string TrayTemperature = "plant.Main.UnitOps.Column.UnitOps.Tray.Temperature";
 
         private static void WaitUntil(Func<bool> condition, int seconds = 60)
         {
@@ -98,6 +99,9 @@ namespace BelneLia.MultiCase.Tests
             var simCase = db.ExtractCase(CaseTests.Plant);
             var request = db.CreateRequest(simCase.SimulationCaseId, FeedTemperature, "30", "40", "50", "60");
             var runs = request.Runs.OrderBy(r => r.RunId).ToList();
+            // The variable to extract is of an object two levels below the flowsheet.
+            var tray = db.NewWrapper().Repository<VariableDefinition>().GetFirstOrDefault(v => v.Identifier == TrayTemperature);
+            db.Requests().StoreVariablesToExtract(simCase.SimulationCaseId, new[] { new VariablesToExtract { ScenarioExecutionRequestId = request.ScenarioExecutionRequestId, VariableDefinitionId = tray.VariableDefinitionId } });
             using (var context = db.NewContext())
             {
                 // A variable the case file does not hold fails the run that sets it.
@@ -120,9 +124,9 @@ namespace BelneLia.MultiCase.Tests
             foreach (var (run, input) in new[] { (saved[0], "30"), (saved[1], "40") })
             {
                 var values = check.Rows<VariableValue>().Where(v => v.RunId == run.RunId).ToList();
-                Assert.Equal(10, values.Count);
-                Assert.All(values.Where(v => definitions[v.VariableDefinitionId] == FeedTemperature), v => Assert.Equal(input, v.Value));
-                Assert.Equal("120", values.Single(v => definitions[v.VariableDefinitionId] == "plant.Main.Streams.Product.Temperature").Value);
+                Assert.Equal(2, values.Count);
+                Assert.Equal(input, values.Single(v => definitions[v.VariableDefinitionId] == FeedTemperature).Value);
+                Assert.Equal("80", values.Single(v => definitions[v.VariableDefinitionId] == TrayTemperature).Value);
                 Assert.True(run.isConverged);
                 Assert.Contains(input, File.ReadAllText(run.GeneratedFileName));
             }
@@ -130,6 +134,13 @@ namespace BelneLia.MultiCase.Tests
             Assert.Contains(check.Rows<TimeLog>(), l => l.RunId == saved[2].RunId && l.Error != null && l.Error.Contains("Viscosity"));
             Assert.Contains(db.Clients.Of("NotifyRunEnded"), a => (string)a[1] == "Scenario Execution finished");
             Assert.NotEmpty(db.Clients.Of("NotifyTotalBeginning"));
+
+            // A save whose values name an unknown definition fails its runs and logs why.
+            var failedSave = new CompiledResults { RunIds = { saved[0].RunId }, VariableValues = { new VariableValue { RunId = saved[0].RunId, VariableDefinitionId = Guid.NewGuid(), Value = "1" } } };
+            new BatchConsumer(request.ScenarioExecutionRequestId, new Diagnostics(request.ScenarioExecutionRequestId, db.Hub, db.Mapper, db.Config), offline).Save(failedSave);
+            using var afterSave = db.NewContext();
+            Assert.Equal(RunStatus.Failed, afterSave.Rows<Run>().Single(r => r.RunId == saved[0].RunId).Status);
+            Assert.Contains(afterSave.Rows<TimeLog>(), l => l.Error == $"Exception while saving to database the runs: {saved[0].RunId}");
         }
 
         [Fact]

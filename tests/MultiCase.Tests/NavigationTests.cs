@@ -57,6 +57,15 @@ namespace BelneLia.MultiCase.Tests
             Assert.Equal(6, connectivity.GetAllConectedObject(caseId).Count());
             Assert.Equal(6, connectivity.GetSimulationObjectsConnectionsBySimulationCase(caseId).Count);
             Assert.Empty(connectivity.GetSimulationObjectsConnectionsBySimulationCase(Guid.NewGuid()));
+
+            // An object three levels below the flowsheet is named with its whole parent chain.
+            var nested = Path.Combine(CaseTests.TempFolder(), "nested.hsc");
+            var json = JObject.Parse(File.ReadAllText(CaseTests.Plant));
+            json["Objects"][2]["Children"][0]["Children"] = JArray.FromObject(new[] { new { Name = "Stage 5", Type = "Stage", Category = "UnitOps" } });
+            ((JArray)json["Connections"]).Add(JObject.FromObject(new { From = "Heater", To = "Stage 5" }));
+            File.WriteAllText(nested, json.ToString());
+            var nestedHeater = connectivity.GetConnectionObjectForSimObject(ObjectId(db, db.ExtractCase(nested).SimulationCaseId, "Heater"));
+            Assert.Equal("Main.Column.Tray.Stage 5", nestedHeater.Outlets.Single(o => o.Name == "Stage 5").FullName);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using BelneLia.SimulationService.DiagnosticTools;
 using BelneLia.SimulationService.DTOs;
@@ -87,15 +88,20 @@ namespace BelneLia.MultiCase.Tests
             var statuses = new[] { RunStatus.Completed, RunStatus.Completed, RunStatus.Running, RunStatus.Preempted, RunStatus.NotStarted };
             using (var context = db.NewContext())
             {
+                // Each run's outer log is stored before its solve log, though saved after it.
                 for (int i = 0; i < runs.Count; i++)
                 {
                     var run = context.Rows<Run>().Single(r => r.RunId == runs[i].RunId);
                     run.Status = statuses[i];
-                    context.Add(new TimeLog { ScenarioExecutionRequestId = id, RunId = run.RunId, Name = "Run", ElapsedTime = TimeSpan.FromSeconds(10) });
+                    context.Add(new TimeLog { TimeLogId = 200 + i, ScenarioExecutionRequestId = id, RunId = run.RunId, Name = "RunAndExtractSimulationResults", ElapsedTime = TimeSpan.FromSeconds(100) });
+                    context.SaveChanges();
+                    context.Add(new TimeLog { TimeLogId = 100 + i, ScenarioExecutionRequestId = id, RunId = run.RunId, Name = "Run", ElapsedTime = TimeSpan.FromSeconds(10) });
+                    context.SaveChanges();
                 }
-                context.Add(new TimeLog { ScenarioExecutionRequestId = id, RunId = runs[0].RunId, Name = "SavingResults", ElapsedTime = TimeSpan.FromSeconds(20) });
+                context.Add(new TimeLog { TimeLogId = 300, ScenarioExecutionRequestId = id, RunId = runs[0].RunId, Name = "SavingResults", ElapsedTime = TimeSpan.FromSeconds(20) });
                 context.SaveChanges();
             }
+            Assert.All(db.Requests().GetGroupedScenarioExecutionRequestLogs(id), g => Assert.Equal("Run", g.First().Name));
 
             foreach (var results in new[] { db.Requests().GetRunResults(id, db.Mapper, execution), offline.GetExecutionRequestStatus(id) })
             {
@@ -118,6 +124,16 @@ namespace BelneLia.MultiCase.Tests
             var requests = db.Requests();
             var usedSize = requests.UsedSize();
             Assert.InRange(usedSize, 1, 1000);
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.InRange(requests.UsedSize(), 1, 1000);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var small = new ScenarioExecutionRequestDTO
             {

@@ -39,6 +39,9 @@ namespace BelneLia.MultiCase.BusinessLogic
                 .GetFirstOrDefault(x => x.SimulationObjectId == IdSimObject, 
                 orderBy: null, includeProperties: source => source.Include(s => s.Parent));
 
+            // The case's objects, loaded once in this context, fill every parent chain for FullName.
+            _repoWrapper.Repository<SimulationObject>().FindByCondition(x => x.SimulationCaseId == simObject.SimulationCaseId).Load();
+
             ICollection<SimulationObjectDto> inletSimObjects = new List<SimulationObjectDto>();
             ICollection<SimulationObjectDto> outletSimObjects = new List<SimulationObjectDto>();
 

@@ -181,6 +181,7 @@ namespace BelneLia.MultiCase.BusinessLogic
         { 
           var groupedTimeLogs = unitOfWork.Repository<TimeLog>().GetMany(
             l => l.ScenarioExecutionRequestId == key && l.RunId != null)
+            .OrderBy(l => l.TimeLogId)
             .AsEnumerable()
             .GroupBy(l => l.RunId)
             .OrderBy(g => g.Key)
@@ -231,6 +232,7 @@ namespace BelneLia.MultiCase.BusinessLogic
           // Distinct keeps an object owning several extracted variables from being added more than
           // once.
           var simObjectsWithVarsToExtract = variableDefinitions.Select(vd => vd.SimulationObject).Distinct().ToList();
+          simObjectsWithVarsToExtract.ForEach(so => FillSimulationObjectParentRecursive(so, unitOfWork.Repository<SimulationObject>()));
 
           var simCaseToRun = unitOfWork.Repository<SimulationCase>().GetFirstOrDefault(x => x.SimulationCaseId == scenarioExecution.SimulationCaseId, null, null, true);
 

@@ -1,14 +1,15 @@
 -- The stored procedures ArchiveService calls, for SQL Server: run this script on the service's
--- database there. They use SQL Server's backup and restore and cannot run on PostgreSQL, which
--- replaces SQL Server for the rest of the project. Table names are those of RepositoryContext.
+-- database there (MULTICASE_DATABASE=SqlServer, see the README). They use SQL Server's backup and
+-- restore and cannot run on PostgreSQL. Table names are those of RepositoryContext.
 
 CREATE OR ALTER PROCEDURE GetDbSize
     @ParamOut INT OUTPUT
 AS
 BEGIN
     SET NOCOUNT ON;
-    -- File sizes are counted in 8 KB pages; the result is in MB.
-    SELECT @ParamOut = CAST(SUM(CAST(size AS BIGINT)) * 8 / 1024 AS INT) FROM sys.database_files;
+    -- Data files only (the log is not counted), in 8 KB pages; the result is in MB.
+    SELECT @ParamOut = CAST(SUM(CAST(size AS BIGINT)) * 8 / 1024 AS INT) FROM sys.database_files
+    WHERE type = 0;
 END
 GO
 
@@ -45,14 +46,32 @@ CREATE OR ALTER PROCEDURE ArchiveRequests
 AS
 BEGIN
     SET NOCOUNT ON;
+    -- An error undoes both statements.
+    SET XACT_ABORT ON;
+
+    -- The clone ArchiveService made: this database's name followed by the identifier in "N" form.
+    -- Only the requests it holds, and that were neither queued nor running there, are archived.
+    DECLARE @Clone SYSNAME = DB_NAME() + LOWER(REPLACE(CONVERT(NVARCHAR(36), @DatabaseIdentifier), N'-', N''));
+    DECLARE @Held TABLE (ScenarioExecutionRequestId UNIQUEIDENTIFIER PRIMARY KEY);
+    DECLARE @SelectHeld NVARCHAR(MAX) = N'SELECT r.ScenarioExecutionRequestId FROM '
+        + QUOTENAME(@Clone) + N'.dbo.ScenarioExecutionRequests r WHERE NOT EXISTS (SELECT 1 FROM '
+        + QUOTENAME(@Clone) + N'.dbo.ExecutionQueueInfos q WHERE q.ScenarioExecutionRequestId = '
+        + N'r.ScenarioExecutionRequestId AND q.InQueueStatus IN (1, 2, 3))';
+    INSERT INTO @Held EXEC sp_executesql @SelectHeld;
+
     BEGIN TRANSACTION;
 
-    -- Every request not yet archived is recorded as held by the archive database.
+    -- Those held requests not yet archived, nor queued or running here (InQueueStatus 1, 2 and 3:
+    -- Queued, ReadyForExecution and Running), are recorded as held by the archive database.
     INSERT INTO RequestArchivedDates (ScenarioExecutionRequestId, ArchivedDBIdentifier, ArchivedDate)
     SELECT r.ScenarioExecutionRequestId, @DatabaseIdentifier, CAST(GETDATE() AS DATE)
     FROM ScenarioExecutionRequests r
+    JOIN @Held h ON h.ScenarioExecutionRequestId = r.ScenarioExecutionRequestId
     WHERE NOT EXISTS (SELECT 1 FROM RequestArchivedDates a
-                      WHERE a.ScenarioExecutionRequestId = r.ScenarioExecutionRequestId);
+                      WHERE a.ScenarioExecutionRequestId = r.ScenarioExecutionRequestId)
+      AND NOT EXISTS (SELECT 1 FROM ExecutionQueueInfos q
+                      WHERE q.ScenarioExecutionRequestId = r.ScenarioExecutionRequestId
+                        AND q.InQueueStatus IN (1, 2, 3));
 
     -- Their run values now live in the archive only.
     DELETE v

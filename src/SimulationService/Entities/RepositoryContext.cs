@@ -1,3 +1,4 @@
+using System;
 using System.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
@@ -7,7 +8,8 @@ namespace BelneLia.SimulationService.Entities
     /// <summary>
     /// The EF Core context on PostgreSQL. The connection string keeps its SQL Server form
     /// (Data Source, Initial Catalog, User ID, Password); server, port, catalog, user and password
-    /// are passed on to Npgsql.
+    /// are passed on to Npgsql. When the environment variable MULTICASE_DATABASE is SqlServer, it
+    /// opens SQL Server with the connection string as it is.
     /// </summary>
     public class RepositoryContext : DbContext
     {
@@ -50,7 +52,10 @@ namespace BelneLia.SimulationService.Entities
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            optionsBuilder.UseNpgsql(ToNpgsqlConnectionString(_connectionString));
+            if (Environment.GetEnvironmentVariable("MULTICASE_DATABASE") == "SqlServer")
+                optionsBuilder.UseSqlServer(_connectionString);
+            else
+                optionsBuilder.UseNpgsql(ToNpgsqlConnectionString(_connectionString));
         }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)

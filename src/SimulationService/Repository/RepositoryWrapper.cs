@@ -39,7 +39,7 @@ namespace BelneLia.SimulationService.Repository
 
         /// <summary>
         /// Inserts exactly the given rows, batchSize at a time (all at once when not positive), and
-        /// leaves them untracked; entities reachable from them are not inserted.
+        /// leaves them untracked, saved or not; entities reachable from them are not inserted.
         /// </summary>
         public void BulkInsert<T>(IEnumerable<T> rows, int batchSize) where T : class
         {
@@ -53,8 +53,14 @@ namespace BelneLia.SimulationService.Repository
                 {
                     var batch = list.Skip(i).Take(size).ToList();
                     batch.ForEach(row => _context.Entry(row).State = EntityState.Added);
-                    _context.SaveChanges();
-                    batch.ForEach(row => _context.Entry(row).State = EntityState.Detached);
+                    try
+                    {
+                        _context.SaveChanges();
+                    }
+                    finally
+                    {
+                        batch.ForEach(row => _context.Entry(row).State = EntityState.Detached);
+                    }
                 }
             }
             finally
@@ -70,7 +76,7 @@ namespace BelneLia.SimulationService.Repository
         public void SetTimeOut(int seconds) => _context.Database.SetCommandTimeout(seconds);
 
         /// <summary>
-        /// The database's size in MB, as text.
+        /// The database's size in MB, as text in the current culture.
         /// </summary>
         public string GetDataBaseSize()
         {
@@ -80,9 +86,12 @@ namespace BelneLia.SimulationService.Repository
             {
                 using (var command = connection.CreateCommand())
                 {
-                    command.CommandText = "SELECT pg_database_size(current_database())";
+                    // On SQL Server, the data files' size (in 8 KB pages); the log is not counted.
+                    command.CommandText = _context.Database.IsSqlServer()
+                        ? "SELECT SUM(CAST(size AS BIGINT)) * 8192 FROM sys.database_files WHERE type = 0"
+                        : "SELECT pg_database_size(current_database())";
                     var bytes = Convert.ToDouble(command.ExecuteScalar());
-                    return (bytes / (1024.0 * 1024.0)).ToString(CultureInfo.InvariantCulture);
+                    return (bytes / (1024.0 * 1024.0)).ToString(CultureInfo.CurrentCulture);
                 }
             }
             finally
