@@ -296,14 +296,14 @@ namespace BusinessLayer
             double currentDBsizeInMB = 0;
             try
             {
-                // If the size text does not parse, the result stays 0 and the whole 10240 MB is
-                // treated as free.
-                double.TryParse(RepoWrapper.GetDataBaseSize(), out currentDBsizeInMB);                
+                // Size text that does not parse throws, so it is not taken as an empty database.
+                currentDBsizeInMB = double.Parse(RepoWrapper.GetDataBaseSize());
             }
             catch (Exception e)
             {
-                // Failures while reading the size are logged, and 0 is returned.
+                // Failures while reading the size are logged and rethrown, not reported as 0.
                 _logger.LogError(e.Message, e);
+                throw;
             }
             return currentDBsizeInMB;
         }

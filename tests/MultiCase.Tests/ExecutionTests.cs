@@ -190,6 +190,23 @@ namespace BelneLia.MultiCase.Tests
             Assert.Equal(ExecutionQueueInfoStatus.Stopped, QueueStatus(db, waiting.ScenarioExecutionRequestId));
             Assert.DoesNotContain(db.Clients.Of("NotifyLicenseCheckout"), a => (Guid)a[0] != last.ScenarioExecutionRequestId);
 
+            // Stopped while its case is loading (the table is locked): once loaded, its manager is
+            // removed and it stays Stopped.
+            var loadingInfo = Queue(db, db.CreateRequest(simCase.SimulationCaseId, FeedTemperature, "30"), 1);
+            using (var locker = new Npgsql.NpgsqlConnection(RepositoryContext.ToNpgsqlConnectionString(db.ConnectionString)))
+            {
+                locker.Open();
+                using var transaction = locker.BeginTransaction();
+                new Npgsql.NpgsqlCommand("LOCK TABLE \"SimulationCases\" IN ACCESS EXCLUSIVE MODE", locker, transaction).ExecuteNonQuery();
+                execution.AddToExecutionQueue(loadingInfo, 1);
+                WaitUntil(() => execution.CurrentNumberOfParallelExecutions == 1);
+                execution.Stop(loadingInfo.ScenarioExecutionRequestId);
+            }
+            WaitUntil(() => execution.CurrentNumberOfParallelExecutions == 0);
+            Assert.Empty(execution.ActiveSimulatorManagers);
+            Assert.Equal(ExecutionQueueInfoStatus.Stopped, QueueStatus(db, loadingInfo.ScenarioExecutionRequestId));
+            Assert.DoesNotContain(db.Clients.Of("NotifyError"), e => (string)e[0] == loadingInfo.ScenarioExecutionRequestId.ToString());
+
             var running = db.CreateRequest(simCase.SimulationCaseId, FeedTemperature, Enumerable.Range(0, 200).Select(i => i.ToString()).ToArray());
             var offline = db.Offline();
             db.Execution(offline);
@@ -205,6 +222,9 @@ namespace BelneLia.MultiCase.Tests
             Assert.Contains(RunStatus.Completed, statuses);
             Assert.Contains(RunStatus.NotStarted, statuses);
             Assert.Contains(db.Clients.Of("NotifyStop"), a => (Guid)a[0] == running.ScenarioExecutionRequestId);
+            // The cancelled runs still let the results consumer finish.
+            using var logs = db.NewContext();
+            Assert.Contains(logs.Rows<TimeLog>(), l => l.ScenarioExecutionRequestId == running.ScenarioExecutionRequestId && l.Name == "ConsumeExtractedSimulationResults");
         }
 
         [Fact]

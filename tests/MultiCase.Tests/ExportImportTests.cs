@@ -66,6 +66,12 @@ namespace BelneLia.MultiCase.Tests
             Assert.Equal("plant.zip", fileName);
             Assert.NotEmpty(bytes);
             Assert.False(File.Exists(zip));
+            // A selection exports only the selected scenarios.
+            db.CreateRequest(simCase.SimulationCaseId, "plant.Main.Streams.Feed.Temperature", "50");
+            var selected = db.Extraction().ExportSimulationCase(new SimulationCaseExportRequestDTO { SimulationCaseId = simCase.SimulationCaseId, ScenariosToExportId = new[] { request.ScenarioExecutionRequestId } });
+            using (var archive = ZipFile.OpenRead(selected))
+            using (var reader = new StreamReader(archive.GetEntry("plant.json").Open()))
+                Assert.Equal(request.ScenarioExecutionRequestId, (Guid)JObject.Parse(reader.ReadToEnd())["SimulationCase"]["ScenarioExecutionRequests"].Single()["ScenarioExecutionRequestId"]);
             var error = Assert.Throws<BusinessLogicException>(() =>
                 db.Extraction().ExportSimulationCase(new SimulationCaseExportRequestDTO { SimulationCaseId = Guid.NewGuid() }));
             Assert.Contains("does not exist", error.Message);

@@ -39,6 +39,7 @@ namespace BelneLia.MultiCase.Tests
             var dotted = "plant.Main.Streams.Feed.Phase Comp Mole Frac.Vapour";
             Assert.Equal(new[] { DefinitionId(db, dotted) }, navigator.GetVariableDefinitionIds(new() { dotted }, caseId));
             Assert.Empty(navigator.GetVariableDefinitionIds(new() { "plant.Main.UnitOps.Heater.UnitOps.Tray.Temperature" }, caseId));
+            Assert.Empty(navigator.GetVariableDefinitionIds(new() { "plant.Main.Temperature" }, caseId));
             Assert.Throws<BusinessLogicException>(() => navigator.GetSimulationObjects(Guid.NewGuid()));
         }
 

@@ -35,7 +35,9 @@ namespace BelneLia.MultiCase.BusinessLogic
         #region Public properties
         public int MaximumNumberOfParallelExecutions => ConcurrentThreadsManager.MaxNumberOfWorkingThreads;
         public int CurrentNumberOfParallelExecutions => ConcurrentThreadsManager.CurrentlyUsedThreads;
-        public List<SimulatorManager> ActiveSimulatorManagers { get; private set; } = new List<SimulatorManager>();
+        // A copy taken under the lock, because managers are added and removed by the request tasks.
+        public List<SimulatorManager> ActiveSimulatorManagers { get { lock (SimulatorManagers) { return SimulatorManagers.ToList(); } } }
+        private List<SimulatorManager> SimulatorManagers { get; } = new List<SimulatorManager>();
         private ConcurrentThreadsManager ConcurrentThreadsManager { get; set; }
         private OfflineResultsSavingService OfflineService { get; set; }
 
@@ -238,7 +240,9 @@ namespace BelneLia.MultiCase.BusinessLogic
                                         // this key.
                                         TryRemoveFromActive(requestScope.ScenarioExecutionRequest.ScenarioExecutionRequestId);
                                     }
-                                }, executionCancellation.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
+                                    // Not started with the request's token: a task cancelled before it
+                                    // starts would skip this finally and keep the slots.
+                                }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Current);
                             }
                             else
                             {
@@ -255,6 +259,13 @@ namespace BelneLia.MultiCase.BusinessLogic
                 if (Interlocked.CompareExchange(ref IsConsumingQueuedRequestsFlag, 0, 1) != 1)
                 {
                     throw new BusinessLogicException("ConsumeQueuedRequests finished twice.", 500);
+                }
+
+                // A request queued after the loop's last check found the flag still taken, so it is
+                // consumed here.
+                if (!QueuedRequests.IsEmpty && !StopConsumingQueue)
+                {
+                    ConsumeQueuedRequests();
                 }
             }, TaskCreationOptions.LongRunning);
         }
@@ -278,7 +289,10 @@ namespace BelneLia.MultiCase.BusinessLogic
 
         private void RemoveSimulatorManager(SimulatorManager sim)
         {
-            ActiveSimulatorManagers.Remove(sim);
+            lock (SimulatorManagers)
+            {
+                SimulatorManagers.Remove(sim);
+            }
         }
 
         private void ConsumeQueuedRequest(ExecutionQueueInfo request, CancellationToken ct)
@@ -307,33 +321,38 @@ namespace BelneLia.MultiCase.BusinessLogic
                 simCase = null; //Forece only having one variable in memory
 
                 //Add it to the list
-                ActiveSimulatorManagers.Add(simManager);
+                lock (SimulatorManagers)
+                {
+                    SimulatorManagers.Add(simManager);
+                }
             }
 
-            simManager.Runs = scenarioExecution.Runs;
-            simManager.ScenarioExecutionRequestId = scenarioExecution.ScenarioExecutionRequestId;
-
-
-
-            //We need this functions to access the DbContext at near/exactly the same time       
-            simManager.OfflineDatabaseService = OfflineService;
-            simManager.BaseCaseFilePath = scenarioExecution.SimulationCase.BaseCaseFilePath;
-            simManager.VariablesToExtract = OfflineService.GetVariablesDefinitionsToExtract(scenarioExecution.VariablesToExtract);
-                       
-
-            Diagnostics diag = new Diagnostics(scenarioExecution.ScenarioExecutionRequestId, NotificationsHub, Mapper, Config);
-            simManager.Diagnostics = diag;
-            simManager.Options = new ExecutionOptions()
-            {
-                MaxNumberOfSimulators = maxNumberOfSimulators
-            };            
-
-            // Last cancellation check before license checkout and the stored status change to
-            // Running; once past here, only the manager's own Stop can end the run.
-            ct.ThrowIfCancellationRequested();
-
+            // Setup runs inside the try, so the manager is cleaned up and removed and the stored
+            // status is finalized however setup ends.
             try
             {
+                simManager.Runs = scenarioExecution.Runs;
+                simManager.ScenarioExecutionRequestId = scenarioExecution.ScenarioExecutionRequestId;
+
+
+
+                //We need this functions to access the DbContext at near/exactly the same time       
+                simManager.OfflineDatabaseService = OfflineService;
+                simManager.BaseCaseFilePath = scenarioExecution.SimulationCase.BaseCaseFilePath;
+                simManager.VariablesToExtract = OfflineService.GetVariablesDefinitionsToExtract(scenarioExecution.VariablesToExtract);
+                       
+
+                Diagnostics diag = new Diagnostics(scenarioExecution.ScenarioExecutionRequestId, NotificationsHub, Mapper, Config);
+                simManager.Diagnostics = diag;
+                simManager.Options = new ExecutionOptions()
+                {
+                    MaxNumberOfSimulators = maxNumberOfSimulators
+                };            
+
+                // Last cancellation check before license checkout and the stored status change to
+                // Running; once past here, only the manager's own Stop can end the run.
+                ct.ThrowIfCancellationRequested();
+
                 string license = OfflineService.GetLicenseInfo(simManager.SimulationCaseId);
                
                 // A missing license throws into the catch below, so the request is logged,
@@ -345,7 +364,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                 OfflineService.UpdateExecutionInfo(simManager.ScenarioExecutionRequestId, ExecutionQueueInfoStatus.Running);
                 Run(simManager, license, Logger);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!(exception is OperationCanceledException))
             {
                 // The request id is both the notification key and part of the logged message.
                 string extendedDetails = simManager.ScenarioExecutionRequestId.ToString();
@@ -359,9 +378,10 @@ namespace BelneLia.MultiCase.BusinessLogic
             }
             finally
             {
-                // Whatever the outcome, the stored status ends as either Stopped or Finished, and
-                // the manager is cleaned up and removed from the active list.
-                if (simManager.HasBeenStopped)
+                // Whatever the outcome, the stored status ends as either Stopped (also when cancelled
+                // before the manager's own Stop) or Finished, and the manager is cleaned up and
+                // removed from the active list; a cancellation goes on to the caller.
+                if (simManager.HasBeenStopped || ct.IsCancellationRequested)
                 {
                     OfflineService.UpdateExecutionInfo(simManager.ScenarioExecutionRequestId, ExecutionQueueInfoStatus.Stopped);
                 }

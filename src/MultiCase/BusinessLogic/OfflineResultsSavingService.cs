@@ -281,6 +281,8 @@ namespace BelneLia.MultiCase.BusinessLogic
         {
           var runIds = string.Join(",", results.RunIds);
           exceptionMsg += $"Exception while saving to database the runs: {runIds}";
+          // The entries of the failed attempt are dropped, so the runs are read again as stored.
+          repositoryContext.ChangeTracker.Entries().ToList().ForEach(entry => entry.State = EntityState.Detached);
           foreach (var runId in results.RunIds)
           {
             var run = unitOfWork.Repository<Run>().GetById(runId);
@@ -290,8 +292,6 @@ namespace BelneLia.MultiCase.BusinessLogic
               unitOfWork.Repository<Run>().Update(run);
             }
           }
-          // Runs the SaveChanges on the same context that just failed, so entries left from the
-          // first attempt are still tracked.
           unitOfWork.SaveChanges();
         }
         finally

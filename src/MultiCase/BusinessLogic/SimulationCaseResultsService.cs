@@ -451,7 +451,7 @@ namespace BelneLia.MultiCase.BusinessLogic
 
             public int GetHashCode(VariableDefinition v)
             {
-                return v.GetHashCode();
+                return (v.SimulationObjectId, v.Name.ToUpper()).GetHashCode();
             }
         }
 

@@ -517,7 +517,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                 var archiveDBssIdentifiers = GetArchivedDbIdentifiers(simulationCaseExport.ScenariosToExportId);
 
                 //get scenarios with results 
-                simulationCase.ScenarioExecutionRequests = GetScenarioResults(simulationCaseExport.SimulationCaseId, archiveDBssIdentifiers);
+                simulationCase.ScenarioExecutionRequests = GetScenarioResults(simulationCaseExport.SimulationCaseId, archiveDBssIdentifiers, simulationCaseExport.ScenariosToExportId);
 
                 //Get the scenario ids in order to fetch any the exeuction queue infos, if they exist
                 var scenarioIds = simulationCase.ScenarioExecutionRequests.Select(s => s.ScenarioExecutionRequestId).ToList();
@@ -555,7 +555,10 @@ namespace BelneLia.MultiCase.BusinessLogic
             return results;
         }
 
-        public List<ScenarioExecutionRequest> GetScenarioResults(Guid simCaseId, List<Guid?> archiveDBIndetifiers)
+        /// <summary>
+        /// Only the selected scenarios, or all of the case's when the selection is null.
+        /// </summary>
+        public List<ScenarioExecutionRequest> GetScenarioResults(Guid simCaseId, List<Guid?> archiveDBIndetifiers, ICollection<Guid> scenarioIds = null)
         {
 
             var results = new List<ScenarioExecutionRequest>();
@@ -565,7 +568,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                 if (id == Guid.Empty)
                 {
                     results = _repoWrapper.Repository<ScenarioExecutionRequest>().GetMany(
-                    s => s.SimulationCaseId == simCaseId, null,
+                    s => s.SimulationCaseId == simCaseId && (scenarioIds == null || scenarioIds.Contains(s.ScenarioExecutionRequestId)), null,
                     source => source.Include(se => se.VariablesToExtract).Include(se => se.Runs)
                         .ThenInclude(r => r.VariableValues)
                     , true).ToList();
@@ -578,7 +581,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                     {
                         var repoWrapper = new RepositoryWrapper(context);
                         results = repoWrapper.Repository<ScenarioExecutionRequest>().GetMany(
-                        s => s.SimulationCaseId == simCaseId, null,
+                        s => s.SimulationCaseId == simCaseId && (scenarioIds == null || scenarioIds.Contains(s.ScenarioExecutionRequestId)), null,
                         source => source.Include(se => se.VariablesToExtract).Include(se => se.Runs)
                            .ThenInclude(r => r.VariableValues)
                         , true).ToList();

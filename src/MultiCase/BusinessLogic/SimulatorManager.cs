@@ -167,15 +167,25 @@ namespace BelneLia.MultiCase.BusinessLogic
         /// </summary>
         public void Stop()
         {
-            // Throws if Diagnostics has already been cleared by CleanUp.
-            this.Diagnostics.StopTrackingAll();
-            this.HasBeenStopped = true;
-            this.CancelToken?.Cancel();
-            this.RunningMethod?.Stop();
-            this.IsCurrentlyWorking = false;
-            this.UpdateActiveRunsTo(RunStatus.Preempted);
-            var result = OfflineDatabaseService.GetExecutionRequestStatus(this.ScenarioExecutionRequestId);
-            HubContext?.NotifyStop(ScenarioExecutionRequestId, result);
+            // Run waits on StopTask before its Skipped update, so this Preempted update comes first.
+            var stopCompletion = new TaskCompletionSource<bool>();
+            StopTask = stopCompletion.Task;
+            try
+            {
+                // Throws if Diagnostics has already been cleared by CleanUp.
+                this.Diagnostics.StopTrackingAll();
+                this.HasBeenStopped = true;
+                this.CancelToken?.Cancel();
+                this.RunningMethod?.Stop();
+                this.IsCurrentlyWorking = false;
+                this.UpdateActiveRunsTo(RunStatus.Preempted);
+                var result = OfflineDatabaseService.GetExecutionRequestStatus(this.ScenarioExecutionRequestId);
+                HubContext?.NotifyStop(ScenarioExecutionRequestId, result);
+            }
+            finally
+            {
+                stopCompletion.SetResult(true);
+            }
         }
     }
 }

@@ -226,8 +226,9 @@ namespace BelneLia.MultiCase.BusinessLogic
         {
             foreach (var hierarchy in AllHierarchies)
             {
-                // Starts at the last name, the object itself, and walks up towards index 0.
-                if (IsChildOf(hierarchy, hierarchy.Length - 1, ObjectId))
+                // Starts at the last name, the object itself, and walks up towards index 0; a path
+                // with no object name matches no object.
+                if (hierarchy.Length > 0 && IsChildOf(hierarchy, hierarchy.Length - 1, ObjectId))
                     return true;
             }
             return false;

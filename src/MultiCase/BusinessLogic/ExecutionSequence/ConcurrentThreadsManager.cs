@@ -68,8 +68,16 @@ namespace BelneLia.MultiCase.BusinessLogic.ExecutionSequence
                 catch (System.OperationCanceledException)
                 {
                     // Clears the pending request so that later check-ins do not check threads out
-                    // for a caller that has already given up.
-                    WaitingForThreads = 0;
+                    // for a caller that has already given up; threads a check-in already checked
+                    // out for it are checked back in.
+                    lock(CheckInCheckOutLock)
+                    {
+                        WaitingForThreads = 0;
+                        if (waitingTask.IsCompleted)
+                        {
+                            CheckInThreads(threadCount);
+                        }
+                    }
                     ret = false;
                 }
                 return ret;

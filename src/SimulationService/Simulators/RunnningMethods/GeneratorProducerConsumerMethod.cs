@@ -80,12 +80,18 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
             {
                 ExtractSimulationResultsTask = Task.Factory.StartNew(() =>
                 {
-                    Diagnostics.TimeLogger.Log("RunAndExtractSimulationResults", "TOTAL:ScenarioExecutionTime", () =>
+                    try
                     {
-                        RunAndExtractBatchSimulators(runs);
-                    });
-
-                    Accumulator.CompleteAdding();
+                        Diagnostics.TimeLogger.Log("RunAndExtractSimulationResults", "TOTAL:ScenarioExecutionTime", () =>
+                        {
+                            RunAndExtractBatchSimulators(runs);
+                        });
+                    }
+                    finally
+                    {
+                        // Also when the runs are cancelled or throw, so the consumer drains and ends.
+                        Accumulator.CompleteAdding();
+                    }
 
                 }, TaskCreationOptions.LongRunning);
             }
@@ -93,12 +99,18 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
             {
                 ExtractSimulationResultsTask = Task.Factory.StartNew(() =>
                 {
-                    Diagnostics.TimeLogger.Log("RunAndExtractSimulationResults", "TOTAL:ScenarioExecutionTime", () =>
+                    try
                     {
-                        RunAndExtractSimulationResults(runs);
-                    });
-
-                    Accumulator.CompleteAdding();
+                        Diagnostics.TimeLogger.Log("RunAndExtractSimulationResults", "TOTAL:ScenarioExecutionTime", () =>
+                        {
+                            RunAndExtractSimulationResults(runs);
+                        });
+                    }
+                    finally
+                    {
+                        // Also when the runs are cancelled or throw, so the consumer drains and ends.
+                        Accumulator.CompleteAdding();
+                    }
 
                 }, TaskCreationOptions.LongRunning);
             }
@@ -116,17 +128,27 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
             // handled, any startups still in progress are cancelled, because their simulators
             // would not be used. Waiting on the creation task before closing the pool makes sure
             // that no simulator is put into the pool after it has been closed.
-            ExtractSimulationResultsTask.Wait();
-            if (!createSimulatorTask.IsCompleted)
-                localCancellationTokenSource.Cancel();
-            createSimulatorTask.Wait();
-            // The pool must be closed before waiting on the consumer. The accumulator was already
-            // marked complete by the extraction task, so the consumer can drain its remaining
-            // items on its own.
-            this.Simulators.CloseSimulators();
-            ConsumeResultsTask.Wait();
+            // The rest runs in finally, so a faulted or cancelled extraction still stops creation,
+            // closes the pool and lets the consumer end before its exception is rethrown.
+            try
+            {
+                ExtractSimulationResultsTask.Wait();
+            }
+            finally
+            {
+                if (!createSimulatorTask.IsCompleted)
+                    localCancellationTokenSource.Cancel();
+                createSimulatorTask.Wait();
+                linkedTokenSource.Dispose();
+                localCancellationTokenSource.Dispose();
+                // The pool must be closed before waiting on the consumer. The accumulator was already
+                // marked complete by the extraction task, so the consumer can drain its remaining
+                // items on its own.
+                this.Simulators.CloseSimulators();
+                ConsumeResultsTask.Wait();
 
-            Diagnostics.StopTrackingForProcessId(mainProcessId);
+                Diagnostics.StopTrackingForProcessId(mainProcessId);
+            }
             ExtractSimulationResultsTask.Dispose();
             ConsumeResultsTask.Dispose();
             createSimulatorTask.Dispose();
