@@ -9,6 +9,8 @@ using Newtonsoft.Json.Linq;
 
 namespace BelneLia.MultiCase.Tests
 {
+    // Exports write ExportedFiles/plant.zip, so the classes that export do not run at the same time.
+    [Collection("ExportedFiles")]
     public class ExportImportTests
     {
         /// <summary>
