@@ -203,16 +203,16 @@ namespace BusinessLayer
         /// </summary>
         private string IdentifierToBlockName(string identifier, string caseType)
         {
-            int intSList = identifier.LastIndexOf("Streams");
-            int intBlock;
+            int streamsIndex = identifier.LastIndexOf("Streams");
+            int blockIndex;
             // Matching is exact and case-sensitive. Only "Aspen Plus" and "Hysys" are accepted.
             if (caseType.Equals("Aspen Plus"))
             {
-                intBlock = identifier.LastIndexOf("Blocks");
+                blockIndex = identifier.LastIndexOf("Blocks");
             }
             else if (caseType.Equals("Hysys"))
             {
-                intBlock = identifier.LastIndexOf("UnitOps");
+                blockIndex = identifier.LastIndexOf("UnitOps");
             }
             else
             {
@@ -220,13 +220,13 @@ namespace BusinessLayer
             }
             // If neither marker occurs, both indexes are -1 and Substring(-1) throws
             // ArgumentOutOfRangeException.
-            if (intSList > intBlock)
+            if (streamsIndex > blockIndex)
             {
-                return identifier.Substring(intSList).Split('.')[1];
+                return identifier.Substring(streamsIndex).Split('.')[1];
             }
             else
             {
-                return identifier.Substring(intBlock).Split('.')[1];
+                return identifier.Substring(blockIndex).Split('.')[1];
             }
         }
 

@@ -28,10 +28,10 @@ namespace BelneLia.MultiCase.BusinessLogic
         /// </summary>
         public ObjectConnectivityInfoDTO GetConnectionObjectForSimObject(Guid IdSimObject)
         {
-            IList<SimulationObjectsConnectivity> connectionObject = _repoWrapper.Repository<SimulationObjectsConnectivity>()
+            IList<SimulationObjectsConnectivity> connections = _repoWrapper.Repository<SimulationObjectsConnectivity>()
                                        .FindByCondition(n => n.SimulationObjectId == IdSimObject).ToList();
              
-            if (connectionObject.Count == 0)
+            if (connections.Count == 0)
                 return null;
 
             // Parent is loaded because FullName is built from the parent chain.
@@ -45,7 +45,7 @@ namespace BelneLia.MultiCase.BusinessLogic
             ICollection<SimulationObjectDto> inletSimObjects = new List<SimulationObjectDto>();
             ICollection<SimulationObjectDto> outletSimObjects = new List<SimulationObjectDto>();
 
-            foreach (SimulationObjectsConnectivity connection in connectionObject)
+            foreach (SimulationObjectsConnectivity connection in connections)
             {
                 // One query per connection. A missing connected object gives a null here, and the
                 // FullName call then throws.
@@ -85,9 +85,9 @@ namespace BelneLia.MultiCase.BusinessLogic
         {
             // The ids are loaded first so that the Contains below becomes an IN list over the
             // case's objects.
-            var simulationObjects = this._repoWrapper.Repository<SimulationObject>().GetMany(so => so.SimulationCaseId.Equals(IdSimCase)).Select(obj => obj.SimulationObjectId).ToList();
+            var simulationObjectIds = this._repoWrapper.Repository<SimulationObject>().GetMany(so => so.SimulationCaseId.Equals(IdSimCase)).Select(obj => obj.SimulationObjectId).ToList();
             var simCons = this._repoWrapper.Repository<SimulationObjectsConnectivity>()
-                .GetMany(so => simulationObjects.Contains(so.SimulationObjectId)).Distinct();
+                .GetMany(so => simulationObjectIds.Contains(so.SimulationObjectId)).Distinct();
             return simCons.ToList();
 
         }

@@ -218,14 +218,14 @@ namespace BelneLia.MultiCase.BusinessLogic
     /// </summary>
     public SimulationCase ReLoadSimulationCase(ScenarioExecutionRequest scenarioExecution)
     {
-      bool extractedVars = scenarioExecution?.VariablesToExtract?.Count > 0;
+      bool hasVariablesToExtract = scenarioExecution?.VariablesToExtract?.Count > 0;
       using (var repositoryContext = new RepositoryContext(_connectionString))
       {
         var unitOfWork = new RepositoryWrapper(repositoryContext);
-        if (extractedVars)
+        if (hasVariablesToExtract)
         {
-          var variablesdefGuid = scenarioExecution.VariablesToExtract.Select(va => va.VariableDefinitionId).ToList();
-          var variableDefinitions = unitOfWork.Repository<VariableDefinition>().GetMany(vd => variablesdefGuid.Contains(vd.VariableDefinitionId),
+          var variableDefinitionIds = scenarioExecution.VariablesToExtract.Select(va => va.VariableDefinitionId).ToList();
+          var variableDefinitions = unitOfWork.Repository<VariableDefinition>().GetMany(vd => variableDefinitionIds.Contains(vd.VariableDefinitionId),
                                                                   null,
                                                                   source => source.Include(v => v.SimulationObject)
                                                                                  .ThenInclude(so => so.Parent)).ToList();

@@ -102,9 +102,9 @@ namespace BelneLia.MultiCase.BusinessLogic
             return variableValues;
         }
 
-        public Guid? RequestArchievedDBIdentifier(Guid ScenariExecutionRequestId)
+        public Guid? RequestArchievedDBIdentifier(Guid scenarioExecutionRequestId)
         {
-            var archivedDate = RepoWrapper.Repository<RequestArchivedDate>().GetFirstOrDefault(r => r.ScenarioExecutionRequestId == ScenariExecutionRequestId);
+            var archivedDate = RepoWrapper.Repository<RequestArchivedDate>().GetFirstOrDefault(r => r.ScenarioExecutionRequestId == scenarioExecutionRequestId);
             // Null means the request has no archive record, so its values are still live.
             return archivedDate?.ArchivedDBIdentifier;
         }
@@ -114,24 +114,24 @@ namespace BelneLia.MultiCase.BusinessLogic
         /// </summary>
         public List<VariableValue> GetValuesFromArchive(Guid archivedDbIdentifier, List<Guid> variableDefinitionIds, Guid scenarioExecutionRequestId)
         {
-            var variablevalues = new List<VariableValue>();
+            var variableValues = new List<VariableValue>();
 
             // A separate context is opened on the archive connection and disposed before
             // returning, so no lazy loading is possible afterwards. Related data comes only from
             // the explicit includes.
             using (var ctx = new RepositoryContext(_utilities.ArchivedDbConnectionString(archivedDbIdentifier)))
             {
-                var rp = new RepositoryWrapper(ctx);
+                var archiveRepoWrapper = new RepositoryWrapper(ctx);
 
-                variablevalues = (rp.Repository<VariableValue>().GetMany(
+                variableValues = archiveRepoWrapper.Repository<VariableValue>().GetMany(
                      v => variableDefinitionIds.Contains(v.VariableDefinitionId)
                     && v.Run.ScenarioExecutionRequestId == scenarioExecutionRequestId
                     && v.Run.Status == RunStatus.Normal,
                     include: source => source.Include(v => v.VariableDefinition)
-                    .Include(v => v.Run))).ToList();
+                    .Include(v => v.Run)).ToList();
             }
 
-            return variablevalues;
+            return variableValues;
         }
 
         private static string[] predefinedSegments = { "FlowSheetObjects", "Streams", "UnitOps", "Logicals", "Utilities", "My SubFlowsheet.Streams" };
@@ -144,24 +144,24 @@ namespace BelneLia.MultiCase.BusinessLogic
         /// </summary>
         private static string ExtractVariableName(string identifier)
         {
-            string[] factors = identifier.Split('.');
+            string[] segments = identifier.Split('.');
 
-            for (int i = 2; i < factors.Length; i++)
+            for (int i = 2; i < segments.Length; i++)
             {
-                if (!predefinedSegments.Contains(factors[i]))
+                if (!predefinedSegments.Contains(segments[i]))
                 {
-                    if (i == factors.Length - 1)
+                    if (i == segments.Length - 1)
                     {
-                        return factors[i];
+                        return segments[i];
                     }
                     else
                     {
-                        if (!predefinedSegments.Contains(factors[i + 1]))
+                        if (!predefinedSegments.Contains(segments[i + 1]))
                         {
-                            var varName = factors[i + 1];
-                            for (int j = i + 2; j < factors.Length; j++)
+                            var varName = segments[i + 1];
+                            for (int j = i + 2; j < segments.Length; j++)
                             {
-                                varName = varName + "." + factors[j];
+                                varName = varName + "." + segments[j];
                             }
                             return varName;
                         }

@@ -176,13 +176,13 @@ namespace BelneLia.MultiCase.BusinessLogic
         {
             var vars = new List<VariableDefinition>();
             var streams = FindStream(caseId, streamName);
-            var simul = _repoWrapper.Repository<SimulationCase>().GetByKey(caseId);
-            var variableName = CompositionVariableName(simul.CaseType, compType, phase);
+            var simulationCase = _repoWrapper.Repository<SimulationCase>().GetByKey(caseId);
+            var variableName = CompositionVariableName(simulationCase.CaseType, compType, phase);
 
             foreach (var stream in streams)
             {
-                var varss = FindVariableInObject(stream.SimulationObjectId, variableName).ToList();
-                vars.AddRange(varss);
+                var streamVariables = FindVariableInObject(stream.SimulationObjectId, variableName).ToList();
+                vars.AddRange(streamVariables);
             }
 
             return vars;
@@ -243,9 +243,9 @@ namespace BelneLia.MultiCase.BusinessLogic
         {
             ICollection<VariableDefinition> varList = new HashSet<VariableDefinition>();
             string firstObjectInMainFlowsheet;
-            foreach (var v in vars.ToList().ConvertAll(d => d.TrimEnd(new char[] { }).TrimStart().ToUpper()))
+            foreach (var v in vars.ToList().ConvertAll(d => d.TrimEnd().TrimStart().ToUpper()))
             {
-                var varParts = v.Split(new char[] { '.' });
+                var varParts = v.Split('.');
                 if (varParts.Count() >= 2)
                 {
                     firstObjectInMainFlowsheet = varParts.First();
@@ -323,7 +323,7 @@ namespace BelneLia.MultiCase.BusinessLogic
             return phase.ToString();
         }
 
-        private string ObjectTypeToSimultorString(ObjectType type, string simulator)
+        private string ObjectTypeToSimulatorString(ObjectType type, string simulator)
         {
             switch (type)
             {
@@ -354,8 +354,8 @@ namespace BelneLia.MultiCase.BusinessLogic
             var varsInObject = new List<VariableDefinition>();
 
             // Aspen Plus searches trim the requested name before the substring match.
-            var simul = _repoWrapper.Repository<SimulationCase>().GetByKey(caseId);
-            if(simul.CaseType.ToUpper().Equals("Aspen Plus".ToUpper()))
+            var simulationCase = _repoWrapper.Repository<SimulationCase>().GetByKey(caseId);
+            if(simulationCase.CaseType.ToUpper().Equals("Aspen Plus".ToUpper()))
                 variableName = variableName.Trim();
 
             var streams = FindStream(caseId, objectName);
@@ -374,7 +374,7 @@ namespace BelneLia.MultiCase.BusinessLogic
         public List<SimulationObject> FindStream(Guid caseId, string streamName)
         {
             var simcase = _repoWrapper.Repository<SimulationCase>().GetByKey(caseId);
-            return FindObject(caseId, streamName).Where(o => o.Type.ToUpper().Equals(ObjectTypeToSimultorString(ObjectType.MaterialStream, simcase.CaseType).ToUpper())).ToList();
+            return FindObject(caseId, streamName).Where(o => o.Type.ToUpper().Equals(ObjectTypeToSimulatorString(ObjectType.MaterialStream, simcase.CaseType).ToUpper())).ToList();
         }
 
         /// <summary>
@@ -387,8 +387,8 @@ namespace BelneLia.MultiCase.BusinessLogic
         {
             var simcase = _repoWrapper.Repository<SimulationCase>().GetByKey(caseId);
             var varsInObject = new List<VariableDefinition>();
-            var varSim = simcase.CaseType.ToUpper();
-            if (varSim.Equals("Aspen Plus".ToUpper()))
+            var upperCaseType = simcase.CaseType.ToUpper();
+            if (upperCaseType.Equals("Aspen Plus".ToUpper()))
                 variableName = variableName.Trim();
 
             var streams = FindStream(caseId, objectName);
@@ -401,13 +401,13 @@ namespace BelneLia.MultiCase.BusinessLogic
                     // excludes "Overall"/"Mixed" names first. Those names are only reached through
                     // the fallback below.
                     var restrictedWords = Phases(simcase.CaseType);
-                    if (varSim.Equals(SimulatorType.HYSYS.ToString()))
+                    if (upperCaseType.Equals(SimulatorType.HYSYS.ToString()))
                     {
                         restrictedWords.Add(Phase.Vapor.ToString());
                         restrictedWords.Add(Phase.Liquid.ToString());
                         restrictedWords.Add("Overall");
                         restrictedWords.Add("Aqueous Phase");
-                    } else if (varSim.Equals("Aspen Plus".ToUpper()))
+                    } else if (upperCaseType.Equals("Aspen Plus".ToUpper()))
                     {
                         // Aspen Plus also stores Resolved/Start/End variants of the same quantity.
                         // These are excluded so that only the plain value is returned for the
@@ -426,8 +426,8 @@ namespace BelneLia.MultiCase.BusinessLogic
 
                     if (vars.Count() == 0)
                     {
-                        var vars2 = FindVariableInObject(stream.SimulationObjectId, variableName).Where(v => v.Name.ToUpper().Contains(PhaseToSimulatorString(phase, simcase.CaseType).ToUpper())).ToList();
-                        varsInObject.AddRange(vars2);
+                        var mixtureVariables = FindVariableInObject(stream.SimulationObjectId, variableName).Where(v => v.Name.ToUpper().Contains(PhaseToSimulatorString(phase, simcase.CaseType).ToUpper())).ToList();
+                        varsInObject.AddRange(mixtureVariables);
                     } 
                 }
                 else

@@ -231,8 +231,8 @@ namespace BelneLia.MultiCase.BusinessLogic
             string exportFilesPath = Path.Combine(Directory.GetCurrentDirectory(), "ExportedFiles");
             DirectoryInfo mainFolder = new DirectoryInfo(exportFilesPath);
 
-            string exportFilenNotExt = Path.GetFileNameWithoutExtension(jsonFileName);
-            DirectoryInfo caseFolder = Directory.CreateDirectory(Path.Combine(mainFolder.FullName, exportFilenNotExt));
+            string exportFileNameNoExt = Path.GetFileNameWithoutExtension(jsonFileName);
+            DirectoryInfo caseFolder = Directory.CreateDirectory(Path.Combine(mainFolder.FullName, exportFileNameNoExt));
 
             string fullPathJsonFile = Path.Combine(caseFolder.FullName, jsonFileName);
             using (StreamWriter file = File.CreateText(fullPathJsonFile))
@@ -242,7 +242,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                 file.Close();
             }
 
-            string fullZipFileName = Path.Combine(mainFolder.FullName, $"{exportFilenNotExt}.zip");
+            string fullZipFileName = Path.Combine(mainFolder.FullName, $"{exportFileNameNoExt}.zip");
             // Any earlier zip with the same name is removed, because CreateFromDirectory fails if
             // the target exists.
             DeleteFile(fullZipFileName);
@@ -514,16 +514,16 @@ namespace BelneLia.MultiCase.BusinessLogic
                     , true);
 
                 // A null scenario selection means the main database only, marked by Guid.Empty.
-                var archiveDBssIdentifiers = GetArchivedDbIdentifiers(simulationCaseExport.ScenariosToExportId);
+                var archiveDbIdentifiers = GetArchivedDbIdentifiers(simulationCaseExport.ScenariosToExportId);
 
                 //get scenarios with results 
-                simulationCase.ScenarioExecutionRequests = GetScenarioResults(simulationCaseExport.SimulationCaseId, archiveDBssIdentifiers, simulationCaseExport.ScenariosToExportId);
+                simulationCase.ScenarioExecutionRequests = GetScenarioResults(simulationCaseExport.SimulationCaseId, archiveDbIdentifiers, simulationCaseExport.ScenariosToExportId);
 
                 //Get the scenario ids in order to fetch any the exeuction queue infos, if they exist
                 var scenarioIds = simulationCase.ScenarioExecutionRequests.Select(s => s.ScenarioExecutionRequestId).ToList();
                 // Queue infos are looked up using the ids of the scenarios that were found, not
                 // the ids that were requested.
-                var queueInfos = GetExecutionQueueInfos(scenarioIds, archiveDBssIdentifiers);
+                var queueInfos = GetExecutionQueueInfos(scenarioIds, archiveDbIdentifiers);
 
                 simulationCase.SimulationObjects = simulationObjects.ToList();
                 return (simulationCase, queueInfos);
@@ -558,12 +558,12 @@ namespace BelneLia.MultiCase.BusinessLogic
         /// <summary>
         /// Only the selected scenarios, or all of the case's when the selection is null.
         /// </summary>
-        public List<ScenarioExecutionRequest> GetScenarioResults(Guid simCaseId, List<Guid?> archiveDBIndetifiers, ICollection<Guid> scenarioIds = null)
+        public List<ScenarioExecutionRequest> GetScenarioResults(Guid simCaseId, List<Guid?> archiveDbIdentifiers, ICollection<Guid> scenarioIds = null)
         {
 
             var results = new List<ScenarioExecutionRequest>();
             var workingList = new List<ScenarioExecutionRequest>();
-            foreach (Guid? id in archiveDBIndetifiers)
+            foreach (Guid? id in archiveDbIdentifiers)
             {
                 if (id == Guid.Empty)
                 {
@@ -593,11 +593,11 @@ namespace BelneLia.MultiCase.BusinessLogic
             return workingList;
         }
 
-        public ICollection<ExecutionQueueInfo> GetExecutionQueueInfos(ICollection<Guid> ScenariosToExportId, List<Guid?> archiveDBIndetifiers)
+        public ICollection<ExecutionQueueInfo> GetExecutionQueueInfos(ICollection<Guid> ScenariosToExportId, List<Guid?> archiveDbIdentifiers)
         {
             var results = new List<ExecutionQueueInfo>();
             var workingList = new List<ExecutionQueueInfo>();
-            foreach (Guid? id in archiveDBIndetifiers)
+            foreach (Guid? id in archiveDbIdentifiers)
             {
                 if (id == Guid.Empty)
                 {
@@ -677,8 +677,8 @@ namespace BelneLia.MultiCase.BusinessLogic
         {
             if (simulationCaseDTO != null)
             {
-                var objectsConnectivity = _mapper.Map<List<ExecutionQueueInfo>>(simulationCaseDTO.ExecutionQueueInfos);
-                _repoWrapper.BulkInsert(objectsConnectivity);
+                var executionQueueInfos = _mapper.Map<List<ExecutionQueueInfo>>(simulationCaseDTO.ExecutionQueueInfos);
+                _repoWrapper.BulkInsert(executionQueueInfos);
             }
         }
 

@@ -15,7 +15,7 @@ namespace BelneLia.MultiCase.BusinessLogic
     public class SimulatorManager
     {
         private SimulationService.Simulators.RunnningMethods.GeneratorProducerConsumerMethod RunningMethod { get; set; }
-        private CancellationTokenSource CancelToken { get; set; }
+        private CancellationTokenSource CancellationSource { get; set; }
         public bool IsCurrentlyWorking { get; set; }
         public Diagnostics Diagnostics { get; set; }
         public ICollection<Run> Runs { get; set; }
@@ -117,9 +117,9 @@ namespace BelneLia.MultiCase.BusinessLogic
 
                 // Each run gets a fresh token so a cancel from an earlier run cannot stop this
                 // one.
-                this.CancelToken?.Dispose();
-                this.CancelToken = new CancellationTokenSource();
-                this.RunningMethod.Options.CancellationToken = this.CancelToken.Token;
+                this.CancellationSource?.Dispose();
+                this.CancellationSource = new CancellationTokenSource();
+                this.RunningMethod.Options.CancellationToken = this.CancellationSource.Token;
 
                 try
                 {
@@ -175,7 +175,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                 // Throws if Diagnostics has already been cleared by CleanUp.
                 this.Diagnostics.StopTrackingAll();
                 this.HasBeenStopped = true;
-                this.CancelToken?.Cancel();
+                this.CancellationSource?.Cancel();
                 this.RunningMethod?.Stop();
                 this.IsCurrentlyWorking = false;
                 this.UpdateActiveRunsTo(RunStatus.Preempted);

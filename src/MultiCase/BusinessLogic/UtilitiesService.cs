@@ -25,9 +25,9 @@ namespace BelneLia.MultiCase.BusinessLogic
         /// <summary>
         /// Gets archived database identifier for given scenario execution request
         /// </summary>
-        public Guid? RequestArchievedDBIdentifier(Guid ScenariExecutionRequestId)
+        public Guid? RequestArchievedDBIdentifier(Guid scenarioExecutionRequestId)
         {
-            var archivedRequest = this.RepoWrapper.Repository<RequestArchivedDate>().GetFirstOrDefault(r => r.ScenarioExecutionRequestId == ScenariExecutionRequestId);
+            var archivedRequest = this.RepoWrapper.Repository<RequestArchivedDate>().GetFirstOrDefault(r => r.ScenarioExecutionRequestId == scenarioExecutionRequestId);
 
             if (archivedRequest != null)
             {

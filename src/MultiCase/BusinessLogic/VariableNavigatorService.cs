@@ -53,7 +53,7 @@ namespace BelneLia.MultiCase.BusinessLogic
         {
             var fullParentName = string.Empty;
 
-            var parent = collectionSimulationObjects.Where(s => s.SimulationObjectId == baseSimObject.ParentId).FirstOrDefault<SimulationObject>();
+            var parent = collectionSimulationObjects.Where(s => s.SimulationObjectId == baseSimObject.ParentId).FirstOrDefault();
             if (parent.ParentId != null)
             {
                 // Recursion ends at the object whose ParentId is null, which is the root.
@@ -82,9 +82,9 @@ namespace BelneLia.MultiCase.BusinessLogic
         /// </summary>
         public IQueryable<SimulationObject> GetSimulationHierarchy(IQueryable<SimulationObject> simObjects)
         {
-            var root = simObjects.Where(o => o.ParentId == simObjects.Where(s => s.ParentId == null).FirstOrDefault<SimulationObject>().SimulationObjectId);
+            var rootChildren = simObjects.Where(o => o.ParentId == simObjects.Where(s => s.ParentId == null).FirstOrDefault().SimulationObjectId);
 
-            return root;
+            return rootChildren;
         }
 
         /// <summary>
@@ -143,10 +143,10 @@ namespace BelneLia.MultiCase.BusinessLogic
             var hierarchyNames = varPaths.Select(p => ExtractObjectName(p));
 
             var simulationObjectsIds = RepoWrapper.Repository<SimulationObject>().GetMany(so => so.SimulationCaseId == SimulationCaseId).Select(so => so.SimulationObjectId)
-                                        .ToList<Guid>();
+                                        .ToList();
             var varDefinitions = RepoWrapper.Repository<VariableDefinition>()
                 .GetMany(vd => simulationObjectsIds.Contains(vd.SimulationObjectId) && 
-                                        names.Any(n => n == vd.Name)).AsEnumerable().Where(vd => IsVaribleBelongsToObject(hierarchyNames, vd.Name, vd.SimulationObjectId) == true)
+                                        names.Any(n => n == vd.Name)).AsEnumerable().Where(vd => IsVariableBelongsToObject(hierarchyNames, vd.Name, vd.SimulationObjectId))
                                         .Select(vd => vd.VariableDefinitionId);
 
             return varDefinitions;
@@ -222,44 +222,44 @@ namespace BelneLia.MultiCase.BusinessLogic
             return finalName.ToArray();
         }
 
-        private bool IsVaribleBelongsToObject(IEnumerable<string[]> AllHierarchies, string name, Guid ObjectId)
+        private bool IsVariableBelongsToObject(IEnumerable<string[]> allHierarchies, string name, Guid objectId)
         {
-            foreach (var hierarchy in AllHierarchies)
+            foreach (var hierarchy in allHierarchies)
             {
                 // Starts at the last name, the object itself, and walks up towards index 0; a path
                 // with no object name matches no object.
-                if (hierarchy.Length > 0 && IsChildOf(hierarchy, hierarchy.Length - 1, ObjectId))
+                if (hierarchy.Length > 0 && IsChildOf(hierarchy, hierarchy.Length - 1, objectId))
                     return true;
             }
             return false;
         }
         
         /// <summary>
-        /// True when the object with id ParentId is named HierarphyNames[index] and each earlier
+        /// True when the object with id objectId is named hierarchyNames[index] and each earlier
         /// name matches the next parent up the chain.
         /// </summary>
-        private bool IsChildOf(string[] HierarphyNames, int index, Guid ParentId)
+        private bool IsChildOf(string[] hierarchyNames, int index, Guid objectId)
         {
 
-            SimulationObject SimObject;
+            SimulationObject simObject;
             // A new context is opened for each lookup, and each step of the recursion opens
             // another.
-            using (var Context = new RepositoryContext(_connectionString))
+            using (var context = new RepositoryContext(_connectionString))
             {
-                var repowrapper = new RepositoryWrapper(Context);
-                SimObject = repowrapper.Repository<SimulationObject>().GetFirstOrDefault(o => o.SimulationObjectId == ParentId);            
+                var repoWrapper = new RepositoryWrapper(context);
+                simObject = repoWrapper.Repository<SimulationObject>().GetFirstOrDefault(o => o.SimulationObjectId == objectId);            
             }
             // index 0 is the top of the hierarchy, so only the name has to match
             if (index == 0)
             {
                 // At index 0 only the name is compared, so the hierarchy matches from the top
                 // without checking for a root.
-                return SimObject.Name == HierarphyNames[index];
+                return simObject.Name == hierarchyNames[index];
             }
 
             //the name has to match and the remaining hierarchy is checked recursively
 
-            return SimObject.Name == (HierarphyNames[index]) && SimObject.ParentId != null && IsChildOf(HierarphyNames, index - 1, SimObject.ParentId.Value);
+            return simObject.Name == hierarchyNames[index] && simObject.ParentId != null && IsChildOf(hierarchyNames, index - 1, simObject.ParentId.Value);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace BelneLia.MultiCase.BusinessLogic.Interfaces
         /// <summary>
         /// A null result means the request's results are not archived.
         /// </summary>
-        Guid? RequestArchievedDBIdentifier(Guid ScenariExecutionRequestId);
+        Guid? RequestArchievedDBIdentifier(Guid scenarioExecutionRequestId);
         List<VariableValue> GetValuesFromArchive(Guid archivedDbIdentifier, List<Guid> variableDefinitionIds, Guid scenarioExecutionRequestId);
     }
 

@@ -12,12 +12,12 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
     internal class BatchWorkCoordinator
     {
         private Queue<List<Run>> WorkloadsQueue { get; set; }
-        private int DegreeOfParalelism { get; set; }
+        private int DegreeOfParallelism { get; set; }
         private int MaxRunsPerWorkload { get; set; }
 
-        public BatchWorkCoordinator(ICollection<Run> runs, int degreeOfParalelism, int maxRunsPerWorkload)
+        public BatchWorkCoordinator(ICollection<Run> runs, int degreeOfParallelism, int maxRunsPerWorkload)
         {
-            DegreeOfParalelism = degreeOfParalelism;
+            DegreeOfParallelism = degreeOfParallelism;
             MaxRunsPerWorkload = maxRunsPerWorkload;
 
             WorkloadsQueue = new Queue<List<Run>>();
@@ -50,7 +50,7 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
         {
             // Above this total a round gives every worker a full workload. At or below it, the
             // rest is spread evenly and the loop ends.
-            int maxRunsPerDistribution = MaxRunsPerWorkload * DegreeOfParalelism;
+            int maxRunsPerDistribution = MaxRunsPerWorkload * DegreeOfParallelism;
 
             List<int> workElementsPerLoad = new List<int>();
 
@@ -60,7 +60,7 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
                 // does not end.
                 if (runsToDistribute > maxRunsPerDistribution)
                 {
-                    for (int i = 0; i < DegreeOfParalelism; i++)
+                    for (int i = 0; i < DegreeOfParallelism; i++)
                     {
                         workElementsPerLoad.Add(MaxRunsPerWorkload);
                         runsToDistribute -= MaxRunsPerWorkload;
@@ -68,12 +68,12 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
                 }
                 else
                 {
-                    // Equal to integer division for non-negative counts. A DegreeOfParalelism of
+                    // Equal to integer division for non-negative counts. A DegreeOfParallelism of
                     // zero throws on the modulo below.
-                    int avgWorkElements = (int)Math.Floor((double)runsToDistribute / (double)DegreeOfParalelism);
-                    int remainingRuns = runsToDistribute % DegreeOfParalelism;
+                    int avgWorkElements = (int)Math.Floor((double)runsToDistribute / DegreeOfParallelism);
+                    int remainingRuns = runsToDistribute % DegreeOfParallelism;
 
-                    for (int i = 0; i < DegreeOfParalelism; i++)
+                    for (int i = 0; i < DegreeOfParallelism; i++)
                     {
                         int workElems = avgWorkElements;
 

@@ -40,24 +40,24 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
 
             var createSimulatorTask = Task.Factory.StartNew(() =>
             {
-                int degreeOfParralelization = -1;
+                int degreeOfParallelization = -1;
                 // Below 32 simulators, -1 means there is no limit on parallel startups. From 32 to
                 // 63 the limit is half the count, so 40 gives 20. From 64 up it is a third, so 128
                 // gives 42.
                 if (Options.MaxNumberOfSimulators >= 32 && Options.MaxNumberOfSimulators < 64)
                 {
-                    degreeOfParralelization = Options.MaxNumberOfSimulators / 2;
+                    degreeOfParallelization = Options.MaxNumberOfSimulators / 2;
                 }
                 else if (Options.MaxNumberOfSimulators >= 64)
                 {
-                    degreeOfParralelization = Options.MaxNumberOfSimulators / 3;
+                    degreeOfParallelization = Options.MaxNumberOfSimulators / 3;
                 }
 
                 ParallelOptions startSimulatorsParallelOptions = new ParallelOptions()
                 {
                     CancellationToken = linkedTokenSource.Token,
                     // for our biggest (128 simulator system) we are going to have 42 degree of parallelization
-                    MaxDegreeOfParallelism = degreeOfParralelization
+                    MaxDegreeOfParallelism = degreeOfParallelization
                 };
 
                 Diagnostics.TimeLogger.Log("StartSimulators", "TOTAL:ScenarioExecutionTime", () =>
@@ -333,13 +333,13 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
                        {
                            int iterationRunId = batchRun.Run.RunId;
                            var eventLogName = string.Format(runLogFormat, sim.ProcessId, iterationRunId);
-                           var runResult = OfflineDatabaseService.GetExecutionRequestStatus(this.ScenarioExecutionRequestId);
+                           var executionStatus = OfflineDatabaseService.GetExecutionRequestStatus(this.ScenarioExecutionRequestId);
                            // Once cancelled, the block returns null. The link filters below reject
                            // null, so the item is dropped without changing any status.
                            if (executionDataflowBlockOptions.CancellationToken.IsCancellationRequested)
                                return default(Result<BatchResult>);
                            
-                           this.HubContext.NotifyRunStarted(this.ScenarioExecutionRequestId, "Run Started", runResult);
+                           this.HubContext.NotifyRunStarted(this.ScenarioExecutionRequestId, "Run Started", executionStatus);
                            OfflineDatabaseService.UpdateRunStatus(iterationRunId, RunStatus.Running, batchRun.Run);
                            Diagnostics.TimeLogger.BeginLog(eventLogName, iterationRunId, "RunAndExtractSimulationResults");
 
@@ -441,8 +441,8 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
                             timelog.Error += runBatchResult.Error;
 
                             // Add runs to workCoordinator
-                            if (runBatchResult is Result<IEnumerable<Run>> runBatchResult2)
-                                workCoordinator.AddWork(runBatchResult2.Value);
+                            if (runBatchResult is Result<IEnumerable<Run>> unprocessedRuns)
+                                workCoordinator.AddWork(unprocessedRuns.Value);
                         }
                     }
 
