@@ -187,7 +187,7 @@ namespace BusinessLayer
             // twice.
             return variableToExtractIds
                     .Where(var => !variablesToExtractFound.Contains(var))
-                    .Select(var => var).ToList();
+                    .ToList();
         }
         public ICollection<VariablesToExtract> GetVariablesToExtract(Guid scenarioExecutionRequestId)
         {
@@ -273,7 +273,7 @@ namespace BusinessLayer
 
             // Free bytes divided by the estimated row size. For example, 1,073,741,824 / 90 gives
             // about 11,930,464 rows.
-            double numberOfAvailableRows = ((10240 - usedSize) * (1024.0 * 1024.0)) / rowSize;
+            double numberOfAvailableRows = freeSize / rowSize;
 
             _logger.LogInformation(string.Format("current db Size is {0}", usedSize));
             _logger.LogInformation(string.Format("current db available is {0}", freeSize));

@@ -31,7 +31,6 @@ namespace BelneLia.MultiCase.BusinessLogic
             // The collection has no bound, so Add does not block. It throws only if Token is
             // already cancelled.
             Consumers.Add(c, Token);
-            return;
         }
     }
 }

@@ -56,7 +56,7 @@ namespace BelneLia.MultiCase.BusinessLogic
             EnqueuedScenarios = new ConcurrentDictionary<Guid, CancellationTokenSource>();
             // Thread capacity equals the number of logical processors; each request checks out
             // MaxNumberOfSimulators of it.
-            ConcurrentThreadsManager = new ConcurrentThreadsManager(Environment.ProcessorCount/*we are passing the numnber of logical processors*/, 0);
+            ConcurrentThreadsManager = new ConcurrentThreadsManager(Environment.ProcessorCount, 0);
 
             // Reloaded requests are only queued here, not started; they run once the next
             // AddToExecutionQueue starts the consumer.
@@ -216,14 +216,11 @@ namespace BelneLia.MultiCase.BusinessLogic
                             // one meanwhile.
                             if (ConcurrentThreadsManager.TryWaitForAvailableThreads(request.MaxNumberOfSimulators, executionCancellation.Token))
                             {
-                                //Move requestscope inside the task
                                 Task.Factory.StartNew(() =>
                                 {
-                                    //Secure request scope
-                                    ExecutionQueueInfo requestScope = request;
                                     try
                                     {
-                                        ConsumeQueuedRequest(requestScope, executionCancellation.Token);
+                                        ConsumeQueuedRequest(request, executionCancellation.Token);
                                     }
                                     catch (OperationCanceledException)
                                     {
@@ -234,11 +231,11 @@ namespace BelneLia.MultiCase.BusinessLogic
                                         // Slots are returned in finally with the same count that
                                         // was checked out, so a failing or cancelled run never
                                         // leaks thread capacity.
-                                        ConcurrentThreadsManager.CheckInThreads(requestScope.MaxNumberOfSimulators);
+                                        ConcurrentThreadsManager.CheckInThreads(request.MaxNumberOfSimulators);
                                         // Disposes the request's cancellation source once the run
                                         // ends; after this, Stop takes the queued-request path for
                                         // this key.
-                                        TryRemoveFromActive(requestScope.ScenarioExecutionRequest.ScenarioExecutionRequestId);
+                                        TryRemoveFromActive(request.ScenarioExecutionRequest.ScenarioExecutionRequestId);
                                     }
                                     // Not started with the request's token: a task cancelled before it
                                     // starts would skip this finally and keep the slots.
@@ -318,7 +315,6 @@ namespace BelneLia.MultiCase.BusinessLogic
                 // The reloaded case is attached to the request because BaseCaseFilePath below
                 // reads it from there.
                 request.ScenarioExecutionRequest.SimulationCase = simCase;
-                simCase = null; //Forece only having one variable in memory
 
                 //Add it to the list
                 lock (SimulatorManagers)
@@ -392,7 +388,6 @@ namespace BelneLia.MultiCase.BusinessLogic
 
                 simManager.CleanUp();
                 RemoveSimulatorManager(simManager);
-                simManager = null;
             }
         }
 

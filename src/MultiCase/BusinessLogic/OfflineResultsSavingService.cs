@@ -296,10 +296,8 @@ namespace BelneLia.MultiCase.BusinessLogic
         }
         finally
         {
-          // Clears the caller's list so the saved values can be freed. Setting the parameter to
-          // null affects only this method's local reference.
+          // Clears the caller's list so the saved values can be freed.
           results.VariableValues.Clear();
-          results = null;
         }
       }
 

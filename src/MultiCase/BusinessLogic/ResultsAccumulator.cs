@@ -18,7 +18,7 @@ namespace BelneLia.MultiCase.BusinessLogic
 
         public ResultsAccumulator()
         {
-            AccumulatedResults = new ConcurrentQueue<Tuple<int, ICollection<BelneLia.SimulationService.Entities.VariableValue>>>();
+            AccumulatedResults = new ConcurrentQueue<Tuple<int, ICollection<VariableValue>>>();
         }
 
         public void Add(int runId, ICollection<VariableValue> variableValues)
@@ -30,7 +30,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                 throw new InvalidOperationException();
             }
 
-            AccumulatedResults.Enqueue(new Tuple<int, ICollection<BelneLia.SimulationService.Entities.VariableValue>>(runId, variableValues));
+            AccumulatedResults.Enqueue(new Tuple<int, ICollection<VariableValue>>(runId, variableValues));
         }
 
         public CompiledResults GetAccumulated()

@@ -60,7 +60,7 @@ namespace BelneLia.MultiCase.BusinessLogic
             // A save that produced no file ends the extraction before any simulator is opened.
             if (!System.IO.File.Exists(filePath))
             {
-                return Result.Fail($"Unable to save file");
+                return Result.Fail("Unable to save file");
             }
 
             //booting from an empty diag
@@ -97,7 +97,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                         }
                         else
                         {
-                            result = Result.Fail($"Simulation case extraction failed");
+                            result = Result.Fail("Simulation case extraction failed");
                         }
 
                     }
@@ -114,7 +114,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                 }
                 else
                 {
-                    result = Result.Fail("" + errorMessage);
+                    result = Result.Fail(errorMessage);
                 }
             }
 
@@ -548,7 +548,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                 var dbIdentifier = _utilities.RequestArchievedDBIdentifier(scenarioId);
                 // A scenario with no archive identifier maps to Guid.Empty, the main database.
                 // Each database appears in the list only once.
-                var requiredDb = new Guid?(dbIdentifier ?? Guid.Empty);
+                Guid? requiredDb = dbIdentifier ?? Guid.Empty;
                 if (!results.Contains(requiredDb))
                     results.Add(requiredDb);
             }
@@ -589,7 +589,6 @@ namespace BelneLia.MultiCase.BusinessLogic
                 }
                 workingList.AddRange(results);
             }
-            results = null;
             return workingList;
         }
 

@@ -480,7 +480,7 @@ namespace BelneLia.SimulationService.Simulators.RunnningMethods
                 bool isCustomExtractResult = result.IsCustom;
                 OfflineDatabaseService.UpdateIsConvergedRunProperty(run.RunId, converged);
                 ICollection<VariableValue> values = result.Values;
-                ICollection<VariableValue> filteredVariableValues = (new List<VariableValue>());
+                ICollection<VariableValue> filteredVariableValues = new List<VariableValue>();
                 // Custom extraction results are kept as they are, with no definition ID. Standard
                 // results are kept only when their full name is in InMemoryVariableDefinitions,
                 // and each gets that definition's ID.
