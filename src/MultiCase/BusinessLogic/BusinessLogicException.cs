@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
+using Microsoft.AspNetCore.Http;
 
 namespace BelneLia.MultiCase.BusinessLogic
 {
@@ -11,7 +12,7 @@ namespace BelneLia.MultiCase.BusinessLogic
     {
         public int StatusCode { get; set; }
 
-        public BusinessLogicException(string message, int statusCode = 500) : base(message)
+        public BusinessLogicException(string message, int statusCode = StatusCodes.Status500InternalServerError) : base(message)
         {
             StatusCode = statusCode;
         }
@@ -19,7 +20,7 @@ namespace BelneLia.MultiCase.BusinessLogic
         /// <summary>
         /// Only the message is kept. The inner exception and its stack trace are dropped.
         /// </summary>
-        public BusinessLogicException(Exception ex, int statusCode = 500) : base(ex.Message)
+        public BusinessLogicException(Exception ex, int statusCode = StatusCodes.Status500InternalServerError) : base(ex.Message)
         {
             StatusCode = statusCode;
         }

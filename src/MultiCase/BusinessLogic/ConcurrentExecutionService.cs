@@ -13,6 +13,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 
 namespace BelneLia.MultiCase.BusinessLogic
 {
@@ -255,7 +256,7 @@ namespace BelneLia.MultiCase.BusinessLogic
                 // requested; finding any value other than 1 means the ownership rule was broken.
                 if (Interlocked.CompareExchange(ref IsConsumingQueuedRequestsFlag, 0, 1) != 1)
                 {
-                    throw new BusinessLogicException("ConsumeQueuedRequests finished twice.", 500);
+                    throw new BusinessLogicException("ConsumeQueuedRequests finished twice.", StatusCodes.Status500InternalServerError);
                 }
 
                 // A request queued after the loop's last check found the flag still taken, so it is

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using Microsoft.AspNetCore.Http;
 
 namespace BelneLia.MultiCase.BusinessLogic
 {
@@ -8,7 +9,7 @@ namespace BelneLia.MultiCase.BusinessLogic
     [ExcludeFromCodeCoverage]
     public class DuplicateVarException : BusinessLogicException
     {
-        public DuplicateVarException(string message) : base(message, 500)
+        public DuplicateVarException(string message) : base(message, StatusCodes.Status500InternalServerError)
         {
         }
     }

@@ -7,6 +7,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 
 namespace BelneLia.MultiCase.BusinessLogic
 {
@@ -64,7 +65,7 @@ namespace BelneLia.MultiCase.BusinessLogic
             // Checked before the timed block, because all work is logged through Diagnostics.
             if (this.Diagnostics == null)
             {
-                throw new BusinessLogicException("Diagnostics is null", 500);
+                throw new BusinessLogicException("Diagnostics is null", StatusCodes.Status500InternalServerError);
             }
 
             Diagnostics.TimeLogger.Log($"TOTAL:ScenarioExecutionTime: {ScenarioExecutionRequestId}", timeLog =>

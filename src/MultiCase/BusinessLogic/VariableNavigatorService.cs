@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using System.Diagnostics.CodeAnalysis;
 using BelneLia.MultiCase.BusinessLogic.Interfaces;
+using Microsoft.AspNetCore.Http;
 
 namespace BelneLia.MultiCase.BusinessLogic
 {
@@ -37,7 +38,7 @@ namespace BelneLia.MultiCase.BusinessLogic
         {
             SimulationCase sc = RepoWrapper.Repository<SimulationCase>().GetByKey(SimulationCaseId);
             if (sc == null)
-                throw new BusinessLogicException($"Simulation Case with Id {SimulationCaseId} is not found", 500);
+                throw new BusinessLogicException($"Simulation Case with Id {SimulationCaseId} is not found", StatusCodes.Status500InternalServerError);
 
             var simObjects = RepoWrapper.Repository<SimulationObject>().GetMany(o => o.SimulationCaseId == SimulationCaseId);
 

@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 
 namespace BelneLia.MultiCase.BusinessLogic.ExecutionSequence
 {
@@ -46,7 +47,7 @@ namespace BelneLia.MultiCase.BusinessLogic.ExecutionSequence
                 {
                     if (WaitingForThreads != 0)
                     {
-                        throw new BusinessLogicException("There was a previously pending request to wait for available threads.", 500);
+                        throw new BusinessLogicException("There was a previously pending request to wait for available threads.", StatusCodes.Status500InternalServerError);
                     }
 
                     // A fresh completion source per wait, because a completed source cannot be
